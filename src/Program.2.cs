@@ -49,6 +49,7 @@ public static class Program {
 
    var app=new Application(); Theme.Install(app); var editor=new EditorWindow(null); var intro=new IntroWindow();
    RenderPreview((FrameworkElement)intro.Content, Path.Combine(dir,"intro-preview.png"),510,590); results.Add("PASS embedded icon and intro artwork");
+   editor.CheckLiveSearch(); results.Add("PASS live search highlight, shake, refresh after edit and undo, and clearing");
    RenderPreview((FrameworkElement)editor.Content, Path.Combine(dir,"editor-preview.png"),1180,750);
    editor.CheckEditing(); results.Add("PASS search, wraparound, reverse search, replace all, undo and modified state");
    var picker=new FilePicker(null,false,Path.Combine(dir,"roundtrip.txt")); RenderPreview((FrameworkElement)picker.Content, Path.Combine(dir,"file-picker-preview.png"),760,520);
