@@ -17,7 +17,7 @@ public class TextFile {
    try { e.GetCharCount(b); } catch(DecoderFallbackException) { e=Encoding.GetEncoding(1252,EncoderFallback.ExceptionFallback,DecoderFallback.ExceptionFallback); }
   }
   var text=e.GetString(b,mark,b.Length-mark); int i=text.IndexOfAny(new[]{'\r','\n'});
-  string newline=i<0 || text.Substring(i).StartsWith("\r\n") ? "\r\n" : text[i].ToString();
+  string newline=i<0 || (text[i]=='\r' && i+1<text.Length && text[i+1]=='\n') ? "\r\n" : text[i].ToString();
   return new TextFile{Text=text,Encoding=e,Newline=newline};
  }
  public static void Write(string path,string text,Encoding encoding,string newline) {
