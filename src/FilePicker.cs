@@ -12,7 +12,7 @@ public class FilePicker : Window {
  readonly TextBlock where, note; readonly ListBox list; readonly TextBox name;
  public FilePicker(Window owner,bool save,string path) {
   this.save=save; Theme.Window(this); Title=save?"Save file":"Open file"; Width=760; Height=520; MinWidth=560; MinHeight=400; ShowInTaskbar=false;
-  if(owner!=null) Owner=owner; WindowStartupLocation=owner==null?WindowStartupLocation.CenterScreen:WindowStartupLocation.CenterOwner;
+  Owner=owner; WindowStartupLocation=owner==null?WindowStartupLocation.CenterScreen:WindowStartupLocation.CenterOwner;
   var root=new DockPanel(); Content=Theme.Box(root,new Thickness(18));
   var head=new DockPanel{Margin=new Thickness(0,0,0,12)}; DockPanel.SetDock(head,Dock.Top); root.Children.Add(head);
   var up=Theme.Button("↑ UP",() => { var parent=Directory.GetParent(folder); if(parent!=null) Browse(parent.FullName); }); DockPanel.SetDock(up,Dock.Left); head.Children.Add(up);

@@ -12,11 +12,12 @@ public class TextFile {
   else if(b.Length>=3 && b[0]==0xEF && b[1]==0xBB && b[2]==0xBF) { e=new UTF8Encoding(true,true); mark=3; }
   else if(b.Length>=2 && b[0]==0xFF && b[1]==0xFE) { e=new UnicodeEncoding(false,true,true); mark=2; }
   else if(b.Length>=2 && b[0]==0xFE && b[1]==0xFF) { e=new UnicodeEncoding(true,true,true); mark=2; }
-  else {
-   mark=0; e=new UTF8Encoding(false,true);
-   try { e.GetCharCount(b); } catch(DecoderFallbackException) { e=Encoding.GetEncoding(1252,EncoderFallback.ExceptionFallback,DecoderFallback.ExceptionFallback); }
-  }
-  var text=e.GetString(b,mark,b.Length-mark); int i=text.IndexOfAny(new[]{'\r','\n'});
+  else { e=new UTF8Encoding(false,true); mark=0; }
+  string text;
+  // Without a mark, bytes that aren't valid UTF-8 are read as Windows-1252.
+  try { text=e.GetString(b,mark,b.Length-mark); }
+  catch(DecoderFallbackException) when(mark==0) { e=Encoding.GetEncoding(1252,EncoderFallback.ExceptionFallback,DecoderFallback.ExceptionFallback); text=e.GetString(b); }
+  int i=text.IndexOfAny(new[]{'\r','\n'});
   string newline=i<0 || (text[i]=='\r' && i+1<text.Length && text[i+1]=='\n') ? "\r\n" : text[i].ToString();
   return new TextFile{Text=text,Encoding=e,Newline=newline};
  }
