@@ -564,6 +564,9 @@ namespace BetterNotepad
     }
     void Find(bool backwards)
     {
+      // F3 also works with the bar closed; it is shown again, as matches are only collected and
+      // counted while it is visible.
+      search.Visibility = Visibility.Visible;
       if (string.IsNullOrEmpty(find.Text))
       { find.Focus(); Tell("Enter text to find."); return; }
       string haystack = editor.Text;
@@ -703,6 +706,7 @@ namespace BetterNotepad
       find.Text = "rainbow"; CloseSearch(); if (searchRainbow != null) throw new Exception("Closing search retained rainbow animation");
       if (searchLetters.Shake != null || searchLetters.Matches.Count != 0)
         throw new Exception("Closing search retained shake animations or match positions");
+      Find(false); if (searchLetters.Matches.Count != 2) throw new Exception("F3 after closing search did not count the matches");
       search.Visibility = Visibility.Visible; FindFirst(); editor.Select(0, 0);
       if (searchRainbow == null || searchLetters.Matches.Count != 2)
         throw new Exception("All-match effects should remain while moving the caret");
