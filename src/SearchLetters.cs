@@ -29,12 +29,12 @@ namespace BetterNotepad {
 			ClipToBounds = true;
 
 			// Fires often, so only repaint while highlighting is active.
-			editor.LayoutUpdated += (param0, param1) => {
+			editor.LayoutUpdated += (sender, e) => {
 				if (Rainbow != null) {
 					InvalidateVisual();
 				}
 			};
-			editor.AddHandler(ScrollViewer.ScrollChangedEvent, new ScrollChangedEventHandler((param0, param1) => {
+			editor.AddHandler(ScrollViewer.ScrollChangedEvent, new ScrollChangedEventHandler((sender, e) => {
 				// Repaint the highlights when scrolling
 				InvalidateVisual();
 			}));
@@ -46,8 +46,8 @@ namespace BetterNotepad {
 				return;
 			}
 			var scrollViewer = editor.Template.FindName("PART_ContentHost", editor) as ScrollViewer;
-			double right = ((ActualWidth - editor.Padding.Right) - (scrollViewer != null && scrollViewer.ComputedVerticalScrollBarVisibility == Visibility.Visible ? SystemParameters.VerticalScrollBarWidth : 0));
-			double bottom = ((ActualHeight - editor.Padding.Bottom) - (scrollViewer != null && scrollViewer.ComputedHorizontalScrollBarVisibility == Visibility.Visible ? SystemParameters.HorizontalScrollBarHeight : 0));
+			double right = ActualWidth - editor.Padding.Right - (scrollViewer != null && scrollViewer.ComputedVerticalScrollBarVisibility == Visibility.Visible ? SystemParameters.VerticalScrollBarWidth : 0);
+			double bottom = ActualHeight - editor.Padding.Bottom - (scrollViewer != null && scrollViewer.ComputedHorizontalScrollBarVisibility == Visibility.Visible ? SystemParameters.HorizontalScrollBarHeight : 0);
 			// Math.Max keeps the clip from getting a negative size when the control is smaller
 			// than its padding.
 			dc.PushClip(new RectangleGeometry(new Rect(new Point(editor.Padding.Left, editor.Padding.Top), new Point(Math.Max(editor.Padding.Left, right), Math.Max(editor.Padding.Top, bottom)))));
@@ -96,7 +96,7 @@ namespace BetterNotepad {
 					toDraw.Add(format.BuildGeometry(new Point(letterBounds.Left, letterBounds.Top + (letterBounds.Height - format.Height) / 2)));
 				}
 			}
-			// Shake the letters si they aren't keyboard aligned
+			// Shake the letters so they aren't keyboard aligned
 			if (Shake != null) {
 				// Pushed after the cover rectangles, so the covers stay over the original letters
 				// and only the new glyphs move.
