@@ -17,7 +17,7 @@ public static class Program {
   var intro=new IntroWindow(); var timer=new DispatcherTimer{Interval=TimeSpan.FromSeconds(2)};
   // The editor is built only once the intro closes, whether by timer, click or key, and the timer
   // is stopped so a late tick cannot close it again.
-  timer.Tick+=(_,__) => { timer.Stop(); intro.Close(); }; intro.Closed+=(_,__) => { timer.Stop(); var f=new EditorWindow(args.Length>0?args[0]:null); app.MainWindow=f; app.ShutdownMode=ShutdownMode.OnMainWindowClose; f.Show(); };
+  timer.Tick+=(_,__) => { timer.Stop(); intro.Close(); }; intro.Closed+=(_,__) => { timer.Stop(); var editor=new EditorWindow(args.Length>0?args[0]:null); app.MainWindow=editor; app.ShutdownMode=ShutdownMode.OnMainWindowClose; editor.Show(); };
   intro.Loaded+=(_,__) => timer.Start(); app.Run(intro);
  }
  static void SelfTest(string dir) {

@@ -73,9 +73,9 @@ namespace BetterNotepad
       brand.Children.Add(Theme.Label("BETTER NOTEPAD_", Theme.Cyan, 24));
       brand.Children.Add(new TextBlock { Text = "PLAIN TEXT. QUIET MIND.", Foreground = Theme.Muted,
                                          FontSize = 11, Margin = new Thickness(0, 6, 0, 0) });
-      TextBlock sail = Theme.Label("●  LOCAL FILES   /   SINGLE DOCUMENT", Theme.Green, 11);
-      sail.HorizontalAlignment = HorizontalAlignment.Right;
-      header.Children.Add(sail);
+      TextBlock badge = Theme.Label("●  LOCAL FILES   /   SINGLE DOCUMENT", Theme.Green, 11);
+      badge.HorizontalAlignment = HorizontalAlignment.Right;
+      header.Children.Add(badge);
 
       WrapPanel commands = new WrapPanel();
       commands.Margin = new Thickness(0, 0, 0, 17);
@@ -316,7 +316,7 @@ namespace BetterNotepad
                                : "Nothing opened yet.\n\nYour last 20 files\nwill appear here.",
           Foreground = Theme.Muted, FontSize = 11, LineHeight = 19, TextWrapping = TextWrapping.Wrap } });
     }
-    void Recent(string p)
+    void AddRecent(string p)
     {
       prefs.Recent.RemoveAll(x => string.Equals(x, p, StringComparison.OrdinalIgnoreCase));
       prefs.Recent.Insert(0, p);
@@ -352,13 +352,13 @@ namespace BetterNotepad
       state.Text = Dirty ? "● MODIFIED" : (path == null ? "● NEW FILE" : "● SAVED");
       state.Foreground = Dirty ? Theme.Yellow : Theme.Green;
       // Caret line and column. A line break is a '\n' or a lone '\r', and CRLF counts once, at its
-      // '\n'. col holds the index of the last break, or -1 before any. For example, "ab\r\ncd"
+      // '\n'. lastBreak holds the index of the last break, or -1 before any. For example, "ab\r\ncd"
       // with the caret at 5 gives Ln 2, Col 5 - 3 = 2.
-      int c = editor.CaretIndex, line = 1, col = -1;
-      string before = editor.Text.Substring(0, c);
+      int caret = editor.CaretIndex, line = 1, lastBreak = -1;
+      string before = editor.Text.Substring(0, caret);
       for (int i = 0; i < before.Length; i++)
-        if (before[i] == '\n' || (before[i] == '\r' && (i + 1 >= before.Length || before[i + 1] != '\n'))) { line++; col = i; }
-      position.Text = "Ln " + line + ", Col " + (c - col) + "  /  " + editor.Text.Length.ToString("N0") + " chars";
+        if (before[i] == '\n' || (before[i] == '\r' && (i + 1 >= before.Length || before[i + 1] != '\n'))) { line++; lastBreak = i; }
+      position.Text = "Ln " + line + ", Col " + (caret - lastBreak) + "  /  " + editor.Text.Length.ToString("N0") + " chars";
       // Any newline other than CRLF or LF is shown as CR.
       format.Text = encoding.WebName.ToUpperInvariant() + "  /  " +
         (newline == "\r\n" ? "CRLF" : newline == "\n" ? "LF" : "CR");
@@ -369,12 +369,12 @@ namespace BetterNotepad
     bool CanLeave()
     {
       if (!Dirty) return true;
-      string a = Theme.Ask(this, "Unsaved changes", "Save changes to " +
+      string answer = Theme.Ask(this, "Unsaved changes", "Save changes to " +
         (path == null ? "Untitled.txt" : Path.GetFileName(path)) + " before continuing?",
         "Save", "Discard", "Cancel");
       // Leaving is allowed on Discard, or on Save only if the save really completed. A cancelled
       // file picker counts as not leaving.
-      return a == "Discard" || (a == "Save" && Save(false));
+      return answer == "Discard" || (answer == "Save" && Save(false));
     }
     void New()
     {
@@ -410,7 +410,7 @@ namespace BetterNotepad
         // holds. The write time is kept for the conflict check in Save.
         editor.Text = loaded.Text; savedText = editor.Text; diskWrite = File.GetLastWriteTimeUtc(p);
         editor.IsUndoEnabled = false; editor.IsUndoEnabled = true; editor.CaretIndex = 0;
-        UpdateStatus(); Recent(p); editor.Focus(); Tell("OPENED  /  " + Path.GetFileName(p));
+        UpdateStatus(); AddRecent(p); editor.Focus(); Tell("OPENED  /  " + Path.GetFileName(p));
       }
       catch (Exception ex) { Theme.Ask(this, "Cannot open file", ex.Message, "OK"); }
     }
@@ -442,7 +442,7 @@ namespace BetterNotepad
         }
         // The write time is re-read after writing, so the next save does not mistake this
         // program's own write for an outside change.
-        path = target; savedText = editor.Text; diskWrite = File.GetLastWriteTimeUtc(path); Recent(path);
+        path = target; savedText = editor.Text; diskWrite = File.GetLastWriteTimeUtc(path); AddRecent(path);
         UpdateStatus(); Tell("SAVED  /  " + DateTime.Now.ToString("HH:mm:ss")); return true;
       }
       catch (Exception ex)
